@@ -46,7 +46,8 @@ run -c "$conn" -o $out/none.csv
 [ $rc -ne 0 ] && grep -q "Cannot get sql script to execute" $out/log && [ ! -e $out/none.csv ]
 check "no SQL given"
 
-# Last, as the stand-in goes on counting after the client gives up; within SqlClient's default 30 s.
+# Last, as the stand-in goes on counting after the client gives up. The count ends within SqlClient's
+# default of 30 s, so this fails when -t is not passed on.
 run -c "$conn" -t 1 -o $out/none.csv "WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 50000000) SELECT count(*) FROM n"
 [ $rc -ne 0 ] && grep -q "Timeout expired" $out/log
 check "-t ends a slow query"
