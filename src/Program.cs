@@ -48,7 +48,8 @@ namespace SqlQuery
                         {
                             heads.Add(reader.GetName(i));
                         }
-                        using (var fs = new StreamWriter(option.OutputFilename))
+                        // Without -o, the CSV goes to standard output.
+                        using (var fs = option.OutputFilename == null ? Console.Out : new StreamWriter(option.OutputFilename))
                         using (var csv = new CsvWriter(fs))
                         {
                             if (!option.NoHeader)

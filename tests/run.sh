@@ -38,6 +38,10 @@ run -c "$conn" -i $out/s.sql -x -n nil -o $out/s.csv "SELECT 'inline'"
 printf 'p,nil\r\nq,1\r\n' | cmp $out/s.csv
 check "a script file with -x and -n"
 
+run -c "$conn" "SELECT 1 AS a"
+printf 'a\r\n1\r\n' | cmp $out/log
+check "no -o, CSV on standard output"
+
 run -c "$conn" -o $out/none.csv "SELECT 1 AS a WHERE 0"
 [ $rc -eq 0 ] && [ ! -e $out/none.csv ]
 check "no rows, no file"
