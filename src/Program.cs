@@ -49,8 +49,8 @@ namespace SqlQuery
                             heads.Add(reader.GetName(i));
                         }
                         // Without -o, the CSV goes to standard output.
-                        using (var fs = option.OutputFilename == null ? Console.Out : new StreamWriter(option.OutputFilename))
-                        using (var csv = new CsvWriter(fs))
+                        using (var writer = option.OutputFilename == null ? Console.Out : new StreamWriter(option.OutputFilename))
+                        using (var csv = new CsvWriter(writer))
                         {
                             if (!option.NoHeader)
                             {
